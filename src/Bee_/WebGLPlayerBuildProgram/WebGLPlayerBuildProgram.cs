@@ -557,7 +557,7 @@ namespace WebGLPlayerBuildProgram
             var workerFileName = WebGlConfig.threadsSupport ? m_BuildOutputFiles["worker.js"].FileName : "";
             var codeFileName = WebGlConfig.useWasm ? m_BuildOutputFiles["wasm"].FileName : "";
             var symbolsFileName = !PlayerBuildConfig.Development && WebGlConfig.debugSymbolMode == WebGLDebugSymbolMode.External ? m_BuildOutputFiles["symbols.json"].FileName : "";
-            var backgroundImageFilename = !string.IsNullOrEmpty(WebGlConfig.backgroundImage) ? GetOutputFilePath(WebGlConfig.backgroundImage).FileName : "";
+            var backgroundImageFilename = !string.IsNullOrEmpty(WebGlConfig.backgroundImage) ? new NPath(WebGlConfig.backgroundImage).FileName : "";
 
             var args = "";
             args += PreprocessorArgument("COMPANY_NAME", PlayerBuildConfig.CompanyName);
