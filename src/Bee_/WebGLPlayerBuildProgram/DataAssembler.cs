@@ -13,8 +13,7 @@ namespace WebGLPlayerBuildProgram
         {
             NPath fileList = $"{output}.files.json";
             File.WriteAllText(Program.Output(fileList.ToString()), JsonSerializer.Serialize(files));
-            Program.SetupStep(nameof(DataAssembler), output, files.Keys.Select(file => (NPath)file).Prepend(fileList), output.InQuotes(), fileList.InQuotes());
-            return output;
+            return Program.SetupStep(nameof(DataAssembler), output, files.Keys.Select(file => (NPath)file).Prepend(fileList), output.InQuotes(), fileList.InQuotes());
         }
 
         // Writes the data file in the UnityWebData1.0 format: the signature, the size of the whole header, each

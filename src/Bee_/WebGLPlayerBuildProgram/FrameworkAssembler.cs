@@ -9,12 +9,9 @@ namespace WebGLPlayerBuildProgram
         // The line of BuildTools/UserJsprePlaceholder.js, which the link puts into build.js where the .jspre plugins go.
         public const string Placeholder = "// UserJsprePlaceholder";
 
-        public static NPath Setup(bool threadsSupport, NPath framework, NPath source, NPath[] plugins)
-        {
+        public static NPath Setup(bool threadsSupport, NPath framework, NPath source, NPath[] plugins) =>
             Program.SetupStep(nameof(FrameworkAssembler), framework, plugins.Prepend(source),
                 new[] { $"{threadsSupport}", framework.InQuotes(), source.InQuotes() }.Concat(plugins.Select(plugin => plugin.InQuotes())).ToArray());
-            return framework;
-        }
 
         public static void Run(bool threadsSupport, string framework, string source, string[] plugins)
         {

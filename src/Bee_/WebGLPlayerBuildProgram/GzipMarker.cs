@@ -6,11 +6,8 @@ namespace WebGLPlayerBuildProgram
 {
     public static class GzipMarker
     {
-        public static NPath Setup(NPath input, NPath output)
-        {
+        public static NPath Setup(NPath input, NPath output) =>
             Program.SetupStep(nameof(GzipMarker), output, new[] { input }, input.InQuotes(), output.InQuotes());
-            return output;
-        }
 
         // Sets the gzip header's comment (flag FCOMMENT) to the mark by which Unity's loader knows its gzip files;
         // the rest of the stream stays as it is. A header CRC would no longer match, so it is left out.

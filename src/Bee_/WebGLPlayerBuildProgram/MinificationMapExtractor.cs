@@ -7,11 +7,8 @@ namespace WebGLPlayerBuildProgram
 {
     public static class MinificationMapExtractor
     {
-        public static NPath Setup(NPath symbols, NPath output)
-        {
+        public static NPath Setup(NPath symbols, NPath output) =>
             Program.SetupStep(nameof(MinificationMapExtractor), output, new[] { symbols }, symbols.InQuotes(), output.InQuotes());
-            return output;
-        }
 
         // Emscripten's symbol map holds one `index:name` a line; the map is one JSON object from each index to its name.
         public static void Run(string symbols, string output)

@@ -48,10 +48,13 @@ namespace WebGLPlayerBuildProgram
             }
         }
 
-        // Adds the action that runs the build step `step` of this program.
-        internal static void SetupStep(string step, NPath output, IEnumerable<NPath> inputs, params string[] arguments) =>
+        // Adds the action that runs the build step `step` of this program, and returns its output.
+        internal static NPath SetupStep(string step, NPath output, IEnumerable<NPath> inputs, params string[] arguments)
+        {
             Backend.Current.AddAction(step, new[] { output }, inputs.ToArray(), "dotnet",
                 new[] { typeof(Program).Assembly.Location.InQuotes(), step }.Concat(arguments).ToArray());
+            return output;
+        }
 
         public static string Output(string path)
         {
