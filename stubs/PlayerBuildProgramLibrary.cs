@@ -186,6 +186,8 @@ namespace PlayerBuildProgramLibrary
         {
             var dataFolder = new NPath(PlayerBuildConfig.DataFolder);
             var outputs = dataFolder.FilesIfExists("*", true).SelectMany(file => SetupPlayerDataFile(file.RelativeTo(dataFolder), file)).ToList();
+            foreach (var plugin in m_Context.InputData.Get<PluginsData>().Plugins)
+                outputs.AddRange(SetupCopyPlugin(Packages.Resolve(plugin.AssetPath), $"{PlayerPluginsDir}/{new NPath(plugin.AssetPath).FileName}", plugin));
             outputs.Add(SetupUnityLinker());
             outputs.Add(SetupGameAssembly());
             if (CopyIl2CppResources)
