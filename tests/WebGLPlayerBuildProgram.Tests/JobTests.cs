@@ -225,6 +225,8 @@ namespace WebGLPlayerBuildProgram.Tests
             var graph = Run(new[] { $"{Artifacts}/build.wasm" }, ("nameFilesAsHashes", true));
             var md5 = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes($"{Artifacts}/build.wasm")));
             graph.Action("GzipMarker", $"Builds/Example/Build/{md5}.wasm.gz");
+            var names = Run(("nameFilesAsHashes", true), ("threadsSupport", true)).Where(action => action.Name == "GzipMarker").Select(action => action.Outputs.Single());
+            Assert.Equal(names.Count(), names.Distinct().Count());
         }
 
         [Fact]

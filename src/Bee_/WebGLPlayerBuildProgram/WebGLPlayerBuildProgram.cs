@@ -434,7 +434,7 @@ namespace WebGLPlayerBuildProgram
 
             if (WebGlConfig.nameFilesAsHashes)
             {
-                var bytes = path.Exists() ? path.ReadAllBytes() : new byte[] {};
+                var bytes = path.Exists() ? path.ReadAllBytes() : Encoding.UTF8.GetBytes(extension);
                 var fileName = string.Join(string.Empty, Array.ConvertAll(m_Hash.ComputeHash(bytes), b => b.ToString("x2")));
                 dest = $"{dest.Parent}/{fileName}.{path.Extension}";
             }
