@@ -98,7 +98,7 @@ namespace WebGLPlayerBuildProgram
                 synchronousEntitiesFiles = File.Exists(preloadedStreamingAssetsFile) ? Array.ConvertAll(File.ReadAllLines(preloadedStreamingAssetsFile), f => new NPath(f)) : new NPath[0];
             }
 
-            return synchronousEntitiesFiles.IndexOf((NPath)file) != -1;
+            return synchronousEntitiesFiles.IndexOf(file) != -1;
         }
 
         protected override IEnumerable<NPath> SetupPlayerDataFile(NPath dataRelativePath, NPath srcFile)
@@ -281,12 +281,10 @@ namespace WebGLPlayerBuildProgram
             var toolchain = CreateToolchain();
 
             var exeFormat = new EmscriptenExecutableFormat(toolchain, "js");
-            var playerDeployed = playerExecutable.SetupSpecificConfiguration(new NativeProgramConfiguration(CodeGen.Release, toolchain, lump: true), (NativeProgramFormat) exeFormat);
+            var playerDeployed = playerExecutable.SetupSpecificConfiguration(new NativeProgramConfiguration(CodeGen.Release, toolchain, lump: true), exeFormat);
 
             foreach (var path in playerDeployed.Paths)
             {
-                var extension = path.Extension;
-
                 // Process game build output
                 if (path.FileName.EndsWith("js.symbols") || path.FileName.EndsWith("js.symbols.stripped"))
                     yield return SetupPostProcessBuildFile(SetupSymbolStripping(path));
@@ -332,8 +330,7 @@ namespace WebGLPlayerBuildProgram
 
         NPath SetupPreprocessJSFile(NPath source, NPath destination, NPath webglIncludes, bool minify, string arguments)
         {
-            var b = Backend.Current;
-            b.AddShellCommandAction(new ShellCommandArgs
+            Backend.Current.AddShellCommandAction(new ShellCommandArgs
             {
                 Name = "PreprocessJS",
                 DisplayName = $"Preprocessing JavaScript {destination.FileName}",
@@ -461,8 +458,7 @@ namespace WebGLPlayerBuildProgram
             NPath strippedSymbols = $"{symbolsPath.Parent}/{symbolsPath.FileNameWithoutExtension}.symbols.json";
             NPath demangleScript = $"{WebGLBuildToolsDir}/Demangle.js";
 
-            var b = Backend.Current;
-            b.AddShellCommandAction(new ShellCommandArgs
+            Backend.Current.AddShellCommandAction(new ShellCommandArgs
             {
                 Name = "Demangle",
                 DisplayName = "Extracting symbol map",
@@ -580,7 +576,7 @@ namespace WebGLPlayerBuildProgram
             args += PreprocessorArgument("USE_WEBGL_2_0", WebGlConfig.useWebGL20);
             args += PreprocessorArgument("WEBGL_POWER_PREFERENCE", (int)WebGlConfig.powerPreference);
             args += PreprocessorArgument("USE_DATA_CACHING", WebGlConfig.dataCaching);
-            args += PreprocessorArgument("DECOMPRESSION_FALLBACK", !PlayerBuildConfig.Development && WebGlConfig.decompressionFallback ? $"{WebGlConfig.compressionFormat}" : $"");
+            args += PreprocessorArgument("DECOMPRESSION_FALLBACK", !PlayerBuildConfig.Development && WebGlConfig.decompressionFallback ? $"{WebGlConfig.compressionFormat}" : "");
             args += PreprocessorArgument("DEVELOPMENT_PLAYER", PlayerBuildConfig.Development);
             args += PreprocessorArgument("UNITY_VERSION", EditorConfig.UnityVersion);
             args += PreprocessorArgument("SHOW_DIAGNOSTICS", WebGlConfig.showDiagnostics);
