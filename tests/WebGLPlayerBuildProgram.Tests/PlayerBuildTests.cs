@@ -11,8 +11,8 @@ using static WebGLPlayerBuildProgram.Tests.Build;
 
 namespace WebGLPlayerBuildProgram.Tests
 {
-    // One test a job of the player build program.
-    public class JobTests
+    // One test for each part of the player build.
+    public class PlayerBuildTests
     {
         [Fact]
         public void Start_PrintsTheWholeGraph_WithThisHostsEmscripten()
@@ -157,7 +157,7 @@ namespace WebGLPlayerBuildProgram.Tests
         }
     }
 
-    // The rules and branches that the jobs rest on.
+    // The rules and branches that the player build rests on.
     public class RuleTests
     {
         [Theory]
